@@ -1,0 +1,10 @@
+using Xunit;
+
+public class RelayTests
+{
+    [Fact]
+    public void SelfTestRelaysBytesThroughTheBridge()
+    {
+        Assert.Equal(0, Program.Main(new[] { "--self-test" }));
+    }
+}
