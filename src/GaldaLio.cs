@@ -70,7 +70,7 @@ internal sealed class Bridge : IDisposable {
 
 internal static class Program {
     private static readonly object LogLock=new object();
-    internal const string Server="203.0.113.10";
+    internal static string Server { get { string file=Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"server.txt"); return File.Exists(file) ? File.ReadAllText(file).Trim() : "203.0.113.10"; } }
     internal static void Log(string message){
         lock(LogLock){
             try{ File.AppendAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"patcher.log"), DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")+" "+message+Environment.NewLine); }

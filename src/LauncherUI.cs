@@ -102,7 +102,7 @@ internal sealed class LauncherUI : Form
   {
    // Each port gets at most 5 seconds. A refused connection lands in the catch and is reported as
    // FAILED.
-   bool open=false; try { using(var client=new TcpClient()) { var task=client.ConnectAsync("203.0.113.10",endpoint.Port); if(await Task.WhenAny(task,Task.Delay(5000))==task){ await task; open=client.Connected; } } } catch(Exception ex){Program.Log(endpoint.Name+" probe failed: "+ex.Message);}
+   bool open=false; try { using(var client=new TcpClient()) { var task=client.ConnectAsync(Program.Server,endpoint.Port); if(await Task.WhenAny(task,Task.Delay(5000))==task){ await task; open=client.Connected; } } } catch(Exception ex){Program.Log(endpoint.Name+" probe failed: "+ex.Message);}
    Program.Log(endpoint.Name+" endpoint "+endpoint.Port+": "+(open?"reachable":"unreachable"));
    lines.Add(endpoint.Name+": "+(open?"OK":"FAILED"));
   }
