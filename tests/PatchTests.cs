@@ -14,9 +14,9 @@ public class PatchTests
 
     static string Temp() { string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")); Directory.CreateDirectory(dir); return dir; }
 
-    static string Write(string dir, string rel, string text)
+    static void Write(string dir, string rel, string text)
     {
-        string path = Path.Combine(dir, rel); Directory.CreateDirectory(Path.GetDirectoryName(path)); File.WriteAllText(path, text); return path;
+        string path = Path.Combine(dir, rel); Directory.CreateDirectory(Path.GetDirectoryName(path)); File.WriteAllText(path, text);
     }
 
     internal static Process Python(params string[] args)
