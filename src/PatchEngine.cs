@@ -83,7 +83,7 @@ internal sealed class PatchEngine {
             // The version is written only after every file is installed, so a failed run is
             // retried in full.
             File.WriteAllText(verFile,r.Version.ToString());
-        } catch { foreach(var undo in installedTemps.AsEnumerable().Reverse())try{if(undo.Item2!=null)File.Copy(undo.Item2,undo.Item1,true);else File.Delete(undo.Item1);}catch{} throw; }
+        } catch { foreach(var undo in installedTemps.AsEnumerable().Reverse())try{if(undo.Item2!=null)File.Copy(undo.Item2,undo.Item1,true);else File.Delete(undo.Item1);}catch{} try{Directory.Delete(temp,true);}catch{} throw; }
         if(Directory.Exists(temp))Directory.Delete(temp,true);
         progress(required.Count==0?"Client up to date.":required.Count+" file(s) updated.",100);
         return r;

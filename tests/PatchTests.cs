@@ -41,8 +41,7 @@ public class PatchTests
 
     static string Snapshot(string client)
     {
-        return string.Join("\n", Directory.GetFiles(client, "*", SearchOption.AllDirectories).Select(f => f.Substring(client.Length + 1))
-            .Where(rel => !rel.StartsWith(".ehpatch") || rel == Path.Combine(".ehpatch", "version.txt")).OrderBy(rel => rel)
+        return string.Join("\n", Directory.GetFiles(client, "*", SearchOption.AllDirectories).Select(f => f.Substring(client.Length + 1)).OrderBy(rel => rel)
             .Select(rel => rel + "=" + File.ReadAllText(Path.Combine(client, rel))));
     }
 
