@@ -41,10 +41,10 @@ internal sealed class LauncherUI : Form
     // Nine rings around (435,106), with radii 78 to 214 in steps of 17 and alpha rising from 12 to
     // 36.
     int radius = 78 + i * 17;
-    using (var pen = new Pen(Color.FromArgb(12 + i * 3, 222, 184, 111), 1f))
+    using (var pen = new Pen(Color.FromArgb(12 + i * 3, Gold), 1f))
      graphics.DrawEllipse(pen, 435 - radius, 106 - radius, radius * 2, radius * 2);
    }
-   using (var pen = new Pen(Color.FromArgb(75, 222, 184, 111), 1f))
+   using (var pen = new Pen(Color.FromArgb(75, Gold), 1f))
    {
     graphics.DrawLine(pen, 22, 193, 878, 193);
     graphics.DrawLine(pen, 22, 25, 878, 25);
