@@ -98,13 +98,13 @@ internal sealed class LauncherUI : Form
  async Task Probe()
  {
   var lines=new List<string>();
-  foreach(var endpoint in new[]{new{Name="Login",Port=6543},new{Name="World",Port=15712},new{Name="Zone",Port=11022}})
+  foreach(var service in new[]{new{Name="Login",Port=6543},new{Name="World",Port=15712},new{Name="Zone",Port=11022}})
   {
    // Each port gets at most 5 seconds. A refused connection lands in the catch and is reported as
    // FAILED.
-   bool open=false; try { using(var client=new TcpClient()) { var task=client.ConnectAsync(Program.Server,endpoint.Port); if(await Task.WhenAny(task,Task.Delay(5000))==task){ await task; open=client.Connected; } } } catch(Exception ex){Program.Log(endpoint.Name+" probe failed: "+ex.Message);}
-   Program.Log(endpoint.Name+" endpoint "+endpoint.Port+": "+(open?"reachable":"unreachable"));
-   lines.Add(endpoint.Name+": "+(open?"OK":"FAILED"));
+   bool open=false; try { using(var client=new TcpClient()) { var task=client.ConnectAsync(Program.Server,service.Port); if(await Task.WhenAny(task,Task.Delay(5000))==task){ await task; open=client.Connected; } } } catch(Exception ex){Program.Log(service.Name+" probe failed: "+ex.Message);}
+   Program.Log(service.Name+" endpoint "+service.Port+": "+(open?"reachable":"unreachable"));
+   lines.Add(service.Name+": "+(open?"OK":"FAILED"));
   }
   server.Text="ALPHA | "+string.Join("   |   ",lines);
  }
