@@ -41,10 +41,10 @@ internal sealed class PatchEngine {
         // The strict UTF-8 decoder throws on invalid bytes. The cap allows one header line plus at
         // most 200000 entries.
         var r=new Release(); var lines=new UTF8Encoding(false,true).GetString(raw).Split(new[]{'\n'},StringSplitOptions.RemoveEmptyEntries); if(lines.Length==0 || lines.Length>200001)throw new IOException("Manifest size invalid.");
-        string h=lines[0].TrimEnd('\r'); var parts=h.Split('\t'); if(parts.Length!=3 || parts[0]!="EH1" || !long.TryParse(parts[1],out r.Version)||r.Version<=0)throw new IOException("Bad manifest.");
+        var parts=lines[0].TrimEnd('\r').Split('\t'); if(parts.Length!=3 || parts[0]!="EH1" || !long.TryParse(parts[1],out r.Version)||r.Version<=0)throw new IOException("Bad manifest.");
         r.Notes=Encoding.UTF8.GetString(Convert.FromBase64String(parts[2]));
         var known=new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        foreach(string line in lines.Skip(1)){string clean=line.TrimEnd('\r');var f=clean.Split('\t');long sz;
+        foreach(string line in lines.Skip(1)){var f=line.TrimEnd('\r').Split('\t');long sz;
             // Paths are unique ignoring case, matching the file system, so two entries cannot
             // target the same file. Sizes are capped at 8 GiB.
             if(f.Length!=4 || f[0]!="F" || !HashPattern.IsMatch(f[1]) || !long.TryParse(f[2],out sz) || sz<0 || sz>8589934592L || !Allowed(f[3]) || !known.Add(f[3])) throw new IOException("Invalid manifest entry.");
